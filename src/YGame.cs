@@ -104,7 +104,7 @@ namespace TaldeRia {
         #endregion 重置状态，安装完包后进来使用
 
         private string GetAssetPath(string fileName) {
-            return mPkgResSaveDir + "\\" + fileName;
+            return mPkgResSaveDir + "/" + fileName;
         }
 
         public bool IsDLFinish() {
@@ -212,8 +212,8 @@ namespace TaldeRia {
         }
 
         private static bool IsInDir(string dir, string fileName) {
-            string baseDir = Path.GetFullPath(dir + "\\");
-            string fullPath = Path.GetFullPath(dir + "\\" + fileName);
+            string baseDir = Path.GetFullPath(dir + "/");
+            string fullPath = Path.GetFullPath(dir + "/" + fileName);
             return fullPath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase);
         }
 
@@ -231,11 +231,11 @@ namespace TaldeRia {
                     long to = (long)(info.offset + info.size - 1);
                     client.DefaultRequestHeaders.Range = new RangeHeaderValue(from, to);
                     using (var response = await client.GetAsync(mPkInfo.pkgUrl)) {
+                        info.result = response.StatusCode;
                         response.EnsureSuccessStatusCode();
 
                         var contentStream = await response.Content.ReadAsStreamAsync();
 
-                        info.result = response.StatusCode;
                         bool IsSuccess = false;
                         // 处理可能的206状态码（部分内容）  
                         if (response.StatusCode == System.Net.HttpStatusCode.OK ||
@@ -366,7 +366,7 @@ namespace TaldeRia {
             mUpdateResSaveDir = updateResSaveDir;
             mPkgInfoUrl = pkgInfoUrl;
             mPkgResSaveDir = pkgResSaveDir;
-            mUpdateResSaveDirTmp = mUpdateResSaveDir.TrimEnd('\\') + "_tmp";
+            mUpdateResSaveDirTmp = mUpdateResSaveDir.TrimEnd('\\', '/') + "_tmp";
             BeginInit();
         }
 
@@ -781,11 +781,11 @@ namespace TaldeRia {
         }
 
         private string GetUpdateResSaveDir(string fileName) {
-            return mUpdateResSaveDir + "\\" + fileName;
+            return mUpdateResSaveDir + "/" + fileName;
         }
 
         private string GetUpdateResTmpPath(string fileName) {
-            return mUpdateResSaveDirTmp + "\\" + fileName;
+            return mUpdateResSaveDirTmp + "/" + fileName;
         }
         #endregion
         #endregion
@@ -861,11 +861,11 @@ namespace TaldeRia {
                     long to = (long)(info.offset + info.size  - 1);
                     client.DefaultRequestHeaders.Range = new RangeHeaderValue(from, to);
                     using (var response = await client.GetAsync(mUpdatePkgInfo.pkgUrl)) {
+                        info.result = response.StatusCode;
                         response.EnsureSuccessStatusCode();
 
                         var contentStream = await response.Content.ReadAsStreamAsync();
 
-                        info.result = response.StatusCode;
                         bool IsSuccess = false;
                         // 处理可能的206状态码（部分内容）  
                         if (response.StatusCode == System.Net.HttpStatusCode.OK ||
