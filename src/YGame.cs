@@ -117,7 +117,7 @@ namespace TaldeRia {
             if (!IsInit) return 0;
 
             if (mDict.Count > 0) {
-                int curFinse = mDict.Count - mDLQueue.Count - mDLFailQueue.Count - mInDLDict.Count - mPriorityQueue.Count - nOfDL;
+                int curFinse = mDict.Count - mDLQueue.Count - mDLFailQueue.Count - mInDLDict.Count - mPriorityQueue.Count;
                 float progress = curFinse * 1.0f / mDict.Count;
                 return progress;
             }else {
@@ -174,13 +174,13 @@ namespace TaldeRia {
                     using (var client = new HttpClient {
                         Timeout = TimeSpan.FromSeconds(5),
                     }) {
-                        client.DefaultRequestHeaders.Range = new RangeHeaderValue(pkInfo.offset, pkInfo.offset + pkInfo.size);
+                        client.DefaultRequestHeaders.Range = new RangeHeaderValue(pkInfo.offset, pkInfo.offset + pkInfo.size - 1);
                         using (var response = await client.GetAsync(pkInfo.pkgUrl)) {
                             response.EnsureSuccessStatusCode();
                             byte[] responseBody = await response.Content.ReadAsByteArrayAsync();
                             // 处理可能的206状态码（部分内容） 
                             if (response.StatusCode == System.Net.HttpStatusCode.PartialContent || response.StatusCode == System.Net.HttpStatusCode.OK) {
-                                string content = Encoding.ASCII.GetString(responseBody);
+                                string content = Encoding.UTF8.GetString(responseBody);
                                 DLResInfo[] resLst = LitJson.JsonMapper.ToObject<DLResInfo[]>(content);
                                 CheckResNames(resLst);
                                 mResInfoLst = resLst;
@@ -354,7 +354,7 @@ namespace TaldeRia {
 
         private Dictionary<string, DLResInfo> ParseArryToDict(DLResInfo[] array) {
             Dictionary<string, DLResInfo> dict = new Dictionary<string, DLResInfo>();
-            foreach(var exp in array) {
+            foreach(var exp in array ?? new DLResInfo[0]) {
                 dict[exp.fn] = exp;
             }
             return dict;

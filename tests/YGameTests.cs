@@ -142,6 +142,18 @@ public class NextStartTests : IDisposable {
     }
 
     [Fact]
+    public void NewerPackageWithoutTheSavedListFetchesEveryFile() {
+        g.Start(pkgInfo, patchInfo);
+        g.DownloadAll();
+        File.Delete(g.Disk("bgDLResInfo.txt"));
+        string newPkgInfo = g.Server.PublishPkg("full2", "1.0.0.2", new Dictionary<string, string> { ["a.txt"] = "alpha 2", ["b.txt"] = "bravo", ["c.txt"] = "charlie" });
+
+        Assert.Equal(JG_STEP.DoNotUpdateRes, g.Start(newPkgInfo, patchInfo));
+        g.DownloadAll();
+        Assert.Equal("alpha 2", File.ReadAllText(Saved("a.txt")));
+    }
+
+    [Fact]
     public void InterruptedDownloadCountsFilesOnDiskAsDone() {
         g.Start(pkgInfo, patchInfo);
         DownloadOne("a.txt");
