@@ -119,6 +119,9 @@ public class NextStartTests : IDisposable {
 
     private string Saved(string fn) => Path.Combine(g.PkgDir, fn);
 
+    // 1.0.0.2 of the package: only a.txt changed.
+    private string PublishNewerPkg() => g.Server.PublishPkg("full2", "1.0.0.2", new Dictionary<string, string> { ["a.txt"] = "alpha 2", ["b.txt"] = "bravo", ["c.txt"] = "charlie" });
+
     private void DownloadOne(string fn) {
         bool? got = null;
         g.YG.RuntimeDL(fn, ok => got = ok);
@@ -131,7 +134,7 @@ public class NextStartTests : IDisposable {
         g.DownloadAll();
         var old = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         File.SetLastWriteTimeUtc(Saved("b.txt"), old);
-        string newPkgInfo = g.Server.PublishPkg("full2", "1.0.0.2", new Dictionary<string, string> { ["a.txt"] = "alpha 2", ["b.txt"] = "bravo", ["c.txt"] = "charlie" });
+        string newPkgInfo = PublishNewerPkg();
 
         g.Start(newPkgInfo, patchInfo);
         Assert.Contains(JG_STEP.UpgradeNorPkg, g.Steps);
@@ -146,7 +149,7 @@ public class NextStartTests : IDisposable {
         g.Start(pkgInfo, patchInfo);
         g.DownloadAll();
         File.Delete(g.Disk("bgDLResInfo.txt"));
-        string newPkgInfo = g.Server.PublishPkg("full2", "1.0.0.2", new Dictionary<string, string> { ["a.txt"] = "alpha 2", ["b.txt"] = "bravo", ["c.txt"] = "charlie" });
+        string newPkgInfo = PublishNewerPkg();
 
         Assert.Equal(JG_STEP.DoNotUpdateRes, g.Start(newPkgInfo, patchInfo));
         g.DownloadAll();
