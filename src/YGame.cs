@@ -117,8 +117,8 @@ namespace TaldeRia {
             if (!IsInit) return 0;
 
             if (mDict.Count > 0) {
-                int curFinse = mDict.Count - mDLQueue.Count - mDLFailQueue.Count - mInDLDict.Count - mPriorityQueue.Count;
-                float progress = curFinse * 1.0f / mDict.Count;
+                int curFinish = mDict.Count - mDLQueue.Count - mDLFailQueue.Count - mInDLDict.Count - mPriorityQueue.Count;
+                float progress = curFinish * 1.0f / mDict.Count;
                 return progress;
             }else {
                 return 1;
@@ -352,7 +352,7 @@ namespace TaldeRia {
         }
         #endregion
 
-        private Dictionary<string, DLResInfo> ParseArryToDict(DLResInfo[] array) {
+        private Dictionary<string, DLResInfo> ParseArrayToDict(DLResInfo[] array) {
             Dictionary<string, DLResInfo> dict = new Dictionary<string, DLResInfo>();
             foreach(var exp in array ?? new DLResInfo[0]) {
                 dict[exp.fn] = exp;
@@ -407,7 +407,7 @@ namespace TaldeRia {
                                     }
                                     SetJGStep(JG_STEP.CheckPkgResMd5);
                                     DLResInfo[] localInfo = GetLocalBgDLResLst();
-                                    Dictionary<string, DLResInfo> localInfoDict = ParseArryToDict(localInfo);
+                                    Dictionary<string, DLResInfo> localInfoDict = ParseArrayToDict(localInfo);
                                     for (int i = 0; i < mResInfoLst.Length; i++)
                                     {
                                         SyncProgress((i + 1) * 1.0f / (mResInfoLst.Length + 1));
@@ -625,7 +625,7 @@ namespace TaldeRia {
                 if (mPriorityQueue.TryDequeue(out info)) {
                     if (info.IsReady()) {
                         Interlocked.Increment(ref nOfDL);
-                        DownOneRes(info.fn, OnDLResFinsh);
+                        DownOneRes(info.fn, OnDLResFinish);
                     }
                 }
             }
@@ -636,12 +636,12 @@ namespace TaldeRia {
             if (mDLQueue.TryDequeue(out info)) {
                 if (info.IsReady()) {
                     Interlocked.Increment(ref nOfDL);
-                    DownOneRes(info.fn, OnDLResFinsh);
+                    DownOneRes(info.fn, OnDLResFinish);
                 }
             }
         }
 
-        private void OnDLResFinsh(DLResInfo info, bool IsSuccess) {
+        private void OnDLResFinish(DLResInfo info, bool IsSuccess) {
             DLResInfo tmp;
             mInDLDict.TryRemove(info.fn, out tmp);
             if (IsSuccess) {
@@ -810,8 +810,8 @@ namespace TaldeRia {
         public float GetUpResProgress() {
             if (!IsInit) return 0;
             
-                int curFinse = mUpdatePkgInfo.resCnt - mUpdateDLQueue.Count - nOfDL;
-                float progress = curFinse * 1.0f / mUpdatePkgInfo.resCnt;
+                int curFinish = mUpdatePkgInfo.resCnt - mUpdateDLQueue.Count - nOfDL;
+                float progress = curFinish * 1.0f / mUpdatePkgInfo.resCnt;
                 return progress;
         }
 
@@ -826,12 +826,12 @@ namespace TaldeRia {
             if (mUpdateDLQueue.TryDequeue(out info)) {
                 if (info.IsReady()) {
                     Interlocked.Increment(ref nOfDL);
-                    DownUpDateeRes(info, OnUpDLResFinsh);
+                    DownUpdateRes(info, OnUpDLResFinish);
                 }
             }
         }
 
-        private void OnUpDLResFinsh(DLResInfo info, bool IsSuccess) {
+        private void OnUpDLResFinish(DLResInfo info, bool IsSuccess) {
             //处理队列中下载失败的
             while (mDLFailQueue.Count > 0) {
                 DLResInfo failInfo;
@@ -849,7 +849,7 @@ namespace TaldeRia {
             Interlocked.Decrement(ref nOfDL);
         }
 
-        private async void DownUpDateeRes(DLResInfo info, Action<DLResInfo, bool> dlFinish) {
+        private async void DownUpdateRes(DLResInfo info, Action<DLResInfo, bool> dlFinish) {
             try {
                 info.Status = DL_FILE_STATUS.IN_DL;
                 using (var client = new HttpClient {
@@ -895,7 +895,7 @@ namespace TaldeRia {
                     }
                 }
             } catch (Exception e) {
-                LogUtil.Error("DownUpDateeRes " + mPkInfo.pkgUrl + " " + info.fn + " " + e.ToString());
+                LogUtil.Error("DownUpdateRes " + mPkInfo.pkgUrl + " " + info.fn + " " + e.ToString());
                 info.Status = DL_FILE_STATUS.DL_FAILD;
                 mDLFailQueue.Enqueue(info);
                 string newFilePath = GetUpdateResTmpPath(info.fn);
