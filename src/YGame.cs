@@ -166,9 +166,9 @@ namespace TaldeRia {
 
         private async Task<DLResInfo[]> GetPkgResInfo(UpdatePkgInfo pkInfo) {
             SetJGStep(JG_STEP.GetNorResLst);
-            DLResInfo[] mResInfoLst = null;
+            DLResInfo[] resInfoLst = null;
             int nCnt = 3;
-            while (mResInfoLst == null) {
+            while (resInfoLst == null) {
                 nCnt -= 1;
                 try {
                     using (var client = new HttpClient {
@@ -183,7 +183,7 @@ namespace TaldeRia {
                                 string content = Encoding.UTF8.GetString(responseBody);
                                 DLResInfo[] resLst = LitJson.JsonMapper.ToObject<DLResInfo[]>(content);
                                 CheckResNames(resLst);
-                                mResInfoLst = resLst;
+                                resInfoLst = resLst;
                             }
                             else {
                                 // 处理错误状态码 
@@ -198,7 +198,7 @@ namespace TaldeRia {
                     }
                 }
             }
-            return mResInfoLst;
+            return resInfoLst;
         }
 
         private void CheckResNames(DLResInfo[] resLst) {
@@ -390,28 +390,28 @@ namespace TaldeRia {
                     mPkInfo = await GetWholePkgInfo(mPkgInfoUrl);
 
                     // 获取资源对比信息                 //网络错误怎么办--重试
-                    DLResInfo[] mResInfoLst = null;
+                    DLResInfo[] resInfoLst = null;
                     if (File.Exists(localBgDLPkgInfo)) {
                         PkgInfo localPkgInfo = GetLocalBgDlPkgInfo();
                         if (IsNewResVersion(localPkgInfo.resVer, mPkInfo.resVer)) {
                             SetJGStep(JG_STEP.UpgradeNorPkg);
-                            mResInfoLst = await GetPkgResInfo(mPkInfo); 
+                            resInfoLst = await GetPkgResInfo(mPkInfo); 
                             await Task.Run(() => {
                                 try
                                 {
-                                    for (int i = 0; i < mResInfoLst.Length; i++)
+                                    for (int i = 0; i < resInfoLst.Length; i++)
                                     {
-                                        DLResInfo exp = mResInfoLst[i];
+                                        DLResInfo exp = resInfoLst[i];
                                         mDict[exp.fn] = exp;
                                         exp.Status = DL_FILE_STATUS.READY;
                                     }
                                     SetJGStep(JG_STEP.CheckPkgResMd5);
                                     DLResInfo[] localInfo = GetLocalBgDLResLst();
                                     Dictionary<string, DLResInfo> localInfoDict = ParseArrayToDict(localInfo);
-                                    for (int i = 0; i < mResInfoLst.Length; i++)
+                                    for (int i = 0; i < resInfoLst.Length; i++)
                                     {
-                                        SyncProgress((i + 1) * 1.0f / (mResInfoLst.Length + 1));
-                                        DLResInfo info = mResInfoLst[i];
+                                        SyncProgress((i + 1) * 1.0f / (resInfoLst.Length + 1));
+                                        DLResInfo info = resInfoLst[i];
                                         DLResInfo locInfo;
                                         // 兼容性，如果localInfo不存在，默认认为都不存在
                                         if (localInfoDict.TryGetValue(info.fn, out locInfo))
@@ -443,14 +443,14 @@ namespace TaldeRia {
                     }else {
                         // 获取资源对比信息                 //网络错误怎么办--重试
                         SetJGStep(JG_STEP.DLFirstNorPkg);
-                        mResInfoLst = await GetPkgResInfo(mPkInfo);
+                        resInfoLst = await GetPkgResInfo(mPkInfo);
                         SetJGStep(JG_STEP.CheckPkgResMd5);
                         string lastDlPkgVersion = GetLastPkgDLVersion();
                         var IsSameVersion = lastDlPkgVersion == mPkInfo.resVer;
                         // 序列化到队列中 
                         await Task.Run(() => {
-                            for (int i = 0; i < mResInfoLst.Length; i++) {
-                                DLResInfo exp = mResInfoLst[i];
+                            for (int i = 0; i < resInfoLst.Length; i++) {
+                                DLResInfo exp = resInfoLst[i];
                                 mDict[exp.fn] = exp;
                                 exp.Status = DL_FILE_STATUS.READY;
                                 string path = GetAssetPath(exp.fn);
@@ -468,7 +468,7 @@ namespace TaldeRia {
                                     }
                                 }
                                 if (!IsSameVersion) {
-                                    SyncProgress((i + 1) * 1.0f / (mResInfoLst.Length + 1));
+                                    SyncProgress((i + 1) * 1.0f / (resInfoLst.Length + 1));
                                 }
                             }
                         });
@@ -514,10 +514,10 @@ namespace TaldeRia {
                         HashUtil.DelAndCreateDir(mUpdateResSaveDir);
                         // 初始化好的资源版本,按整包来
                         localVersion = mPkInfo.resVer;
-                        if(mResInfoLst == null) {
-                            mResInfoLst = await GetPkgResInfo(mPkInfo);
+                        if(resInfoLst == null) {
+                            resInfoLst = await GetPkgResInfo(mPkInfo);
                         }
-                        SetLocalVersion(localVersion, mResInfoLst);
+                        SetLocalVersion(localVersion, resInfoLst);
                         CurrentResVersion = mPkInfo.resVer;
                     }
 
@@ -536,18 +536,18 @@ namespace TaldeRia {
                             // 先将所有完整包资源序列化到队列，看是否有差异  #完整包里没有的文件不删除
                             if (updatePkgResLst != null && updatePkgResLst.Length > 0) {
                                 for (int i = 0; i < updatePkgResLst.Length; i++) {
-                                    DLResInfo mUpInfo = updatePkgResLst[i];
+                                    DLResInfo upInfo = updatePkgResLst[i];
                                     BaseFileInfo locInfo;
-                                    if (locDictInfo.TryGetValue(mUpInfo.fn, out locInfo)) {
-                                        if (locInfo.md == mUpInfo.md) {
+                                    if (locDictInfo.TryGetValue(upInfo.fn, out locInfo)) {
+                                        if (locInfo.md == upInfo.md) {
                                             continue;
                                         }
                                     }
                                     if (NeedUpdate) {
                                         // UI自己统计进度  
-                                        mUpdateDLQueue.Enqueue(mUpInfo);
-                                        mUpInfo.Status = DL_FILE_STATUS.READY;
-                                        NeedUpdateAllSize += mUpInfo.size;
+                                        mUpdateDLQueue.Enqueue(upInfo);
+                                        upInfo.Status = DL_FILE_STATUS.READY;
+                                        NeedUpdateAllSize += upInfo.size;
                                     }
                                 }
                             }
@@ -780,7 +780,7 @@ namespace TaldeRia {
             return pkInfo;
         }
 
-        private string GetUpdateResSaveDir(string fileName) {
+        private string GetUpdateResPath(string fileName) {
             return mUpdateResSaveDir + "/" + fileName;
         }
 
@@ -942,7 +942,7 @@ namespace TaldeRia {
             File.Delete(localReslstFile);
             foreach (var file in tmpFiles) {
                 BaseFileInfo res = new BaseFileInfo(file);
-                string newPath = GetUpdateResSaveDir(res.fn);
+                string newPath = GetUpdateResPath(res.fn);
                 if (File.Exists(newPath)) {
                     File.Delete(newPath);
                 }
