@@ -52,8 +52,7 @@ namespace TaldeRia {
         private int nOfDL = 0;
         private int maxDL {
             get {
-                int dlCnt = mPriorityQueue.Count > 0 ? mPkInfo.crazyTask : mPkInfo.slientTask;
-                return dlCnt;
+                return mPriorityQueue.Count > 0 ? mPkInfo.crazyTask : mPkInfo.slientTask;
             }
         }
 
@@ -118,8 +117,7 @@ namespace TaldeRia {
 
             if (mDict.Count > 0) {
                 int curFinish = mDict.Count - mDLQueue.Count - mDLFailQueue.Count - mInDLDict.Count - mPriorityQueue.Count;
-                float progress = curFinish * 1.0f / mDict.Count;
-                return progress;
+                return curFinish * 1.0f / mDict.Count;
             }else {
                 return 1;
             }
@@ -227,9 +225,7 @@ namespace TaldeRia {
                 })
                 {
                     info.CacheClient(client);
-                    long from = (long)info.offset;
-                    long to = (long)(info.offset + info.size - 1);
-                    client.DefaultRequestHeaders.Range = new RangeHeaderValue(from, to);
+                    client.DefaultRequestHeaders.Range = new RangeHeaderValue(info.offset, info.offset + info.size - 1);
                     using (var response = await client.GetAsync(mPkInfo.pkgUrl)) {
                         info.result = response.StatusCode;
                         response.EnsureSuccessStatusCode();
@@ -809,10 +805,9 @@ namespace TaldeRia {
 
         public float GetUpResProgress() {
             if (!IsInit) return 0;
-            
-                int curFinish = mUpdatePkgInfo.resCnt - mUpdateDLQueue.Count - nOfDL;
-                float progress = curFinish * 1.0f / mUpdatePkgInfo.resCnt;
-                return progress;
+
+            int curFinish = mUpdatePkgInfo.resCnt - mUpdateDLQueue.Count - nOfDL;
+            return curFinish * 1.0f / mUpdatePkgInfo.resCnt;
         }
 
         private void SyncUpResProgress() {
@@ -857,9 +852,7 @@ namespace TaldeRia {
                 })
                 {
                     info.CacheClient(client);
-                    long from = (long)info.offset;
-                    long to = (long)(info.offset + info.size  - 1);
-                    client.DefaultRequestHeaders.Range = new RangeHeaderValue(from, to);
+                    client.DefaultRequestHeaders.Range = new RangeHeaderValue(info.offset, info.offset + info.size - 1);
                     using (var response = await client.GetAsync(mUpdatePkgInfo.pkgUrl)) {
                         info.result = response.StatusCode;
                         response.EnsureSuccessStatusCode();
